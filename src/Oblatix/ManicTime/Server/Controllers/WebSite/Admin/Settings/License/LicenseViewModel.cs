@@ -1,0 +1,14 @@
+namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.License;
+
+public class LicenseViewModel
+{
+    public string? LicenseType { get; set; }
+    public string? LicenseName { get; set; }
+    public string? LicenseKey { get; set; }
+    public DateTime? FreeUpgradeExpirationDate { get; set; }
+    public int? Quantity { get; set; }
+    /// <summary>
+    /// Filled from the licence status edition, not computed from the key.
+    /// </summary>
+    public string? LicenseKeyHash { get; set; }
+}
