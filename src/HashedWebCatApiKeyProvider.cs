@@ -1,7 +1,6 @@
 using System;
-using System.Security.Cryptography;
-using System.Text;
 using System.Threading.Tasks;
+using Oblatix.ManicTime.Server.Licensing;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Server.ProductivityAndCategories.AutomaticCategoryAssignment.WebCat.ApiKeyProvider;
 using Microsoft.Extensions.DependencyInjection;
@@ -10,8 +9,6 @@ internal class HashedWebCatApiKeyProvider : IWebCatApiKeyProvider
 {
     private readonly LicenseResolver _licenseResolver;
     private readonly WebCatKeyClient _webCatKeyClient;
-
-    private readonly HashAlgorithm _md5 = MD5.Create();
 
     public HashedWebCatApiKeyProvider(IServiceProvider services)
     {
@@ -35,7 +32,6 @@ internal class HashedWebCatApiKeyProvider : IWebCatApiKeyProvider
             return await _webCatKeyClient.GetLicenseCodeAsync();
 
         // Derived key is the Base64 MD5 of the UTF-8 license key, so it always has 24 characters.
-        // The shared hash instance is not thread-safe under concurrent calls.
-        return Convert.ToBase64String(_md5.ComputeHash(Encoding.UTF8.GetBytes(apiKeyRecord.Value.Key)));
+        return LicenseKeyHashGenerator.GenerateHash(apiKeyRecord.Value.Key);
     }
 }

@@ -37,8 +37,10 @@ internal record LicenseKey(LicenseKeyKind Kind, string? Name, string? Value)
             return new LicenseKey(LicenseKeyKind.Trial, null, null);
 
         // Split keeps empty entries, so extra separators leave later parts ignored, while text
-        // without a separator throws at parts[1].
+        // without a separator is no licence.
         var parts = text.Split(StringResolver.Resolve(25466), StringSplitOptions.None);
+        if (parts.Length < 2)
+            return null;
         return new LicenseKey(LicenseKeyKind.Licensed, parts[0], parts[1]);
     }
 }

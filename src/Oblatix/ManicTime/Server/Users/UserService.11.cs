@@ -3,10 +3,7 @@ using System.Runtime.Versioning;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Database;
-using Oblatix.ManicTime.Shared.Enumerables;
-using Oblatix.ManicTime.Shared.Enums;
 using Oblatix.ManicTime.Shared.Profiling;
-using Oblatix.ManicTime.Shared.Tags;
 using Oblatix.ManicTime.Shared.Users;
 using Oblatix.ManicTime.Shared.Windows;
 

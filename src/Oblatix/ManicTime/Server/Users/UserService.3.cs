@@ -99,7 +99,7 @@ public partial class UserService : IUserService
             throw new UserNotFoundException();
         }
 
-        user = user.Update(email, user.Name, email);
+        user = user.Update(email, user.DisplayName, email);
 
         if (user.Password != null)
         {

@@ -71,7 +71,7 @@ namespace Oblatix.ManicTime.Server.Users
         public async Task DeleteUserTimelinesAsync(int userId, CancellationToken cancellationToken)
         {
             Timeline[] timelines = await _timelineService.GetTimelinesAsync(cancellationToken).ConfigureAwait(false);
-            IEnumerable<Timeline> workTimelineKeys = timelines.Where((item) => item.UserId == userId);
+            IEnumerable<Timeline> workTimelineKeys = timelines.Where((item) => item.OwnerId == userId);
 
             foreach (Timeline workTimelineKey in workTimelineKeys)
                 await _timelineService.DeleteTimelineAsync(workTimelineKey.TimelineKey, "DeleteUser", null, cancellationToken).ConfigureAwait(false);

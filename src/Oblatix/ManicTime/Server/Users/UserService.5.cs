@@ -1,6 +1,5 @@
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Authentication;
-using Oblatix.ManicTime.Shared.Locks;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Users;
 
@@ -56,7 +55,7 @@ public partial class UserService : IUserService
             using (Profiler.Task("CreateUser"))
             {
                 var userDetails = await userSource.GetUserDetailsAsync(TimeSpan.FromSeconds(10), cancellationToken);
-                user = ServerUser.CreateNew(userSource.UserType, userSource.UserKey, userSource.Username ?? "", userDetails.Name ?? "");
+                user = ServerUser.CreateNew(userSource.UserType, userSource.UserKey, userSource.Username ?? "", userDetails?.Name ?? "");
                     
                 // The limit is checked before saving, so a user created at the limit is still
                 // stored, but archived rather than refused.
@@ -68,31 +67,18 @@ public partial class UserService : IUserService
                 user = await _userDatabase.SaveAsync(user, cancellationToken).ConfigureAwait(false);
             }
 
-            // The second value is false when the user was just created and true when an existing
+            // The second value is true when the user was just created and false when an existing
             // one was found.
-            return new GetOrCreateUserResult(user, false);
+            return new GetOrCreateUserResult(user, true);
         }
 
         // A null source username is stored as an empty string, so the comparison uses the same
         // default to avoid rewriting the row on every sign-in.
         if (user.Username != (userSource.Username ?? ""))
         {
-            user = await _userDatabase.SaveAsync(user.Update(userSource.Username ?? "", user.Name, user.UserKey), cancellationToken).ConfigureAwait(false);
+            user = await _userDatabase.SaveAsync(user.Update(userSource.Username ?? "", user.DisplayName, user.UserKey), cancellationToken).ConfigureAwait(false);
         }
 
-        return new GetOrCreateUserResult(user, true);
-    }
-
-    public async Task<ServerUser[]> GetOrCreateUsersAsync(IEnumerable<IUserSource> userSources, CancellationToken cancellationToken)
-    {
-        var result = new List<ServerUser>();
-        // Sources are processed one at a time, each taking its own lock.
-        foreach (var userSource in userSources)
-        {
-            var user = await GetOrCreateUserAsync(userSource, cancellationToken).ConfigureAwait(false);
-            result.Add(user.User);
-        }
-
-        return result.ToArray();
+        return new GetOrCreateUserResult(user, false);
     }
 }

@@ -1,44 +1,19 @@
 using System.Runtime.CompilerServices;
 using System.Security.Claims;
-using Oblatix.ManicTime.Server.UiHandlers.App.PrivateContent.Components.Administration.Configuration.Users;
-using Oblatix.ManicTime.Shared.Errors;
-using Oblatix.ManicTime.Shared.ExcelExport.Users;
-using Oblatix.ManicTime.Shared.GroupReportQuery;
-using Oblatix.ManicTime.Shared.ManicTimeClient;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Users;
-using Mjml.Net;
 
 namespace Oblatix.ManicTime.Server.Users;
 
 public partial class UserService : IUserService
 {
-	#region GetOrCreateUsersAsync
-
-	public async Task<ServerUser[]> GetOrCreateUsersAsync(IEnumerable<IUserSource> userSources, CancellationToken cancellationToken)
-	{
-		using var _ = Profiler.Task("UserService.GetOrCreateUsersAsync");
-
-		List<ServerUser> users = new();
-		foreach (var userSource in userSources)
-		{
-			var result = await GetOrCreateUserAsync(userSource, cancellationToken).ConfigureAwait(false);
-			users.Add(result.ServerUser);
-		}
-
-		return users.ToArray();
-	}
-
-	#endregion
-
-
 	#region IsAnyAdminMissingAsync
 
 	public async Task<bool> IsAnyAdminMissingAsync(CancellationToken cancellationToken)
 	{
-		var license = _licenseReader.GetLicense();
+		var license = _licenseReader.ResolveLicense();
 		var users = await _userDatabase.GetAsync(UserDatabaseQuery.All with { IncludeArchived = false }, cancellationToken).ConfigureAwait(false);
-		return users.Length < (license?.Limits.UserCount).GetValueOrDefault(1);
+		return users.Length < (license?.Status.MaxUsers).GetValueOrDefault(1);
 	}
 
 	#endregion

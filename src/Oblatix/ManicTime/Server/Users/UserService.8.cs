@@ -15,7 +15,7 @@ public partial class UserService : IUserService
 	/// Erases every record tied to the user, then the account row last, so if any earlier step
 	/// throws the account still exists and removal can be retried.
 	/// </summary>
-	public async Task RemoveAllUserReferences(
+	public async Task RemoveAllUserReferencesAsync(
 		[NotNull] global::Oblatix.ManicTime.Shared.Users.ServerUser user,
 		CancellationToken cancellationToken)
 	{
@@ -69,7 +69,7 @@ public partial class UserService : IUserService
 			}
 		}
 
-		await DeleteCustomWorkTimeSettingsAsync(user.UserId, cancellationToken).ConfigureAwait(false);
+		await DeleteUserFromManicTimeCustomWorkTimeAsync(user.UserId, cancellationToken).ConfigureAwait(false);
 
 		await _screenshotsDiagnosticsService.DeleteScreenshotsForUserAsync(user.UserId.ToString(), cancellationToken)
 			    .ConfigureAwait(false);

@@ -30,7 +30,7 @@ namespace Oblatix.ManicTime.Server.Users
                         ? _windowsUserFinder.Find(username)
                         : null;
                     var activeUser = windowsUser is not null
-                        ? list.SingleOrDefault(i => i.Equals(windowsUser)) ?? list[0]
+                        ? list.SingleOrDefault(i => i.UserKey == windowsUser.UserKey) ?? list[0]
                         : list[0];
                     var i = 0;
                     foreach (var duplicate in list.Where(item => !item.Equals(activeUser)))

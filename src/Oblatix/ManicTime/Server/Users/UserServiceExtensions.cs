@@ -1,4 +1,3 @@
-using Oblatix.ManicTime.Shared.Enumerables;
 using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server.Users

@@ -45,9 +45,8 @@ public class CloudWebCatApiKeyProvider : IWebCatApiKeyProvider, IDisposable
 
                 if (_apiKey != previousApiKey)
                 {
-                    // Only an empty string counts as "not set"; a null value also logs "has been
-                    // set".
-                    _logger.LogInformation(_apiKey == ""
+                    // A null or empty key counts as "not set".
+                    _logger.LogInformation(string.IsNullOrEmpty(_apiKey)
                         ? "WebCat API key is not set"
                         : "WebCat API key has been set");
                 }

@@ -48,7 +48,7 @@ public class LicenseController : Controller
             LicenseKey = license.Identity.Value,
             FreeUpgradeExpirationDate = license.Status.ExpiryDate?.ToDateTime(TimeOnly.MinValue),
             Quantity = license.Status.MaxUsers,
-            LicenseKeyHash = license.Status.Edition,
+            LicenseKeyHash = Licensing.LicenseKeyHashGenerator.GenerateHash(license.Identity.Value!),
         };
     }
 
@@ -65,10 +65,10 @@ public class LicenseController : Controller
             // Name and key are trimmed so surrounding whitespace from pasting does not change the
             // check.
             var license = _licenseDataProvider.CheckLicense(licenseName?.Trim(), licenseKey?.Trim());
-            // A null result is reported as SHA1NotSupported, the same as the exception below.
+            // A null result means the key is not valid; an inactive licence has expired.
             return license is null
-                ? LicenseCheckResult.SHA1NotSupported
-                : (license.IsActive
+                ? LicenseCheckResult.InvalidLicenseKey
+                : (!license.IsActive
                     ? LicenseCheckResult.Expired
                     : new LicenseCheckResult(null, license.ExpiryDate?.ToDateTime(TimeOnly.MinValue), license.MaxUsers));
         }

@@ -8,7 +8,7 @@ public class LicenseViewModel
     public DateTime? FreeUpgradeExpirationDate { get; set; }
     public int? Quantity { get; set; }
     /// <summary>
-    /// Filled from the licence status edition, not computed from the key.
+    /// Computed from the licence key by LicenseKeyHashGenerator.
     /// </summary>
     public string? LicenseKeyHash { get; set; }
 }

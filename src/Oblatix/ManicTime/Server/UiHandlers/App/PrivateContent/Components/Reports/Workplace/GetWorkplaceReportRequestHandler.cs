@@ -135,8 +135,8 @@ public class GetWorkplaceReportRequestHandler : IRequestHandler<GetWorkplaceRepo
     internal static decimal? ComputeProductivityPercentage(double? value1, double? value2)
     {
         // Both zero would divide zero by zero, so a day or range with no classified time reports
-        // 0% instead.
-        if (value1 == 0 && value2 == 0)
+        // 0% instead. A missing second value counts as zero.
+        if (value1 == 0 && value2.GetValueOrDefault() == 0)
         {
             return 0;
         }
@@ -153,6 +153,6 @@ public class GetWorkplaceReportRequestHandler : IRequestHandler<GetWorkplaceRepo
         }
 
         // Math.Round on decimal rounds midpoints to even, so 62.5 becomes 62.
-        return Math.Round((decimal)(value1.Value / (value1.Value + value2).GetValueOrDefault() * 100));
+        return Math.Round((decimal)(value1.Value / (value1.Value + value2.GetValueOrDefault()) * 100));
     }
 }

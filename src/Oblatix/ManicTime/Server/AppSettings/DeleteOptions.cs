@@ -1,0 +1,6 @@
+namespace Oblatix.ManicTime.Server.AppSettings;
+
+public enum DeleteOptions
+{
+    Default
+}

@@ -1,0 +1,8 @@
+namespace Oblatix.ManicTime.Server.Helpers;
+
+public enum ClientValidStatus
+{
+    Invalid,
+    Valid,
+    Locked
+}

@@ -1,0 +1,9 @@
+namespace Oblatix.ManicTime.Server.ProductivityAndCategories.AutomaticCategoryAssignment.WebCat.ApiKeyProvider;
+
+/// <summary>
+/// The key for the automatic category service; null when there is none.
+/// </summary>
+public interface IWebCatApiKeyProvider
+{
+    Task<string> GetApiKeyAsync();
+}
