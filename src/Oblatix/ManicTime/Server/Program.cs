@@ -125,7 +125,7 @@ public partial class Program
     /// <summary>
     /// Invites, activates and makes an administrator the user EMAIL, unless that user exists already.
     /// </summary>
-    private static async Task AddAdministratorAsync(IContainer container, string email, string password)
+    internal static async Task AddAdministratorAsync(ILifetimeScope container, string email, string password)
     {
         var userService = container.Resolve<UserService>();
         var tokenGenerator = container.Resolve<TokenGenerator>();
