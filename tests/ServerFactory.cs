@@ -7,6 +7,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Server.Users;
+using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Users;
 
 // The ciphers' keys are process-wide, so two servers must not run at once.
@@ -32,6 +33,13 @@ public class ServerFactory : WebApplicationFactory<Program>
 
     public void WriteData(string fileName, object rows) =>
         File.WriteAllText(Path.Combine(DataFolder, fileName), JsonConvert.SerializeObject(rows));
+
+    public async Task SetSettingAsync(string path, object? value)
+    {
+        using var updater = await Resolve<GlobalAppSettings>().GetUpdaterForGlobalScopeAsync();
+        updater.Set(path, value);
+        await updater.CommitAsync();
+    }
 
     public Task AddAdministratorAsync(string email = "admin@example.com", string password = "Secret-1") =>
         Program.AddAdministratorAsync(Services.GetRequiredService<ILifetimeScope>(), email, password);
