@@ -1,5 +1,9 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
+
 namespace Oblatix.ManicTime.Server.Helpers;
 
+[JsonConverter(typeof(StringEnumConverter))]
 public enum ClientValidStatus
 {
     Invalid,
