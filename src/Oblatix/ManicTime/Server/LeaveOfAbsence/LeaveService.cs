@@ -1,4 +1,5 @@
 using Oblatix.ManicTime.Infrastructure.Paths;
+using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.Database;
 
 namespace Oblatix.ManicTime.Server.LeaveOfAbsence;
@@ -6,13 +7,50 @@ namespace Oblatix.ManicTime.Server.LeaveOfAbsence;
 /// <summary>
 /// A leave of a user from From to To, both days included. Timestamp is renewed on every save.
 /// </summary>
-public record Leave(int Id, int UserId, DateOnly From, DateOnly To, int TypeId, int? ApproverId, int? DeleteRequestApproverId, string Timestamp);
+public record Leave(int Id, int UserId, DateOnly From, DateOnly To, int TypeId, int? ApproverId, int? DeleteRequestApproverId, string Timestamp)
+{
+    public int DaysIn(int year) => CountDays(From, To, year);
+
+    /// <summary>
+    /// The Monday-to-Friday days from from to to, both included, that lie in the year.
+    /// </summary>
+    public static int CountDays(DateOnly from, DateOnly to, int year)
+    {
+        var days = 0;
+        for (var day = from > new DateOnly(year, 1, 1) ? from : new DateOnly(year, 1, 1); day <= to && day.Year == year; day = day.AddDays(1))
+        {
+            if (day.DayOfWeek is not (DayOfWeek.Saturday or DayOfWeek.Sunday))
+                days++;
+        }
+
+        return days;
+    }
+}
 
 public class LeaveService(DataFolder dataFolder)
 {
     private readonly JsonStore<Leave> _store = new(dataFolder, "leaves.json");
 
     public Task<Leave[]> GetAllAsync(CancellationToken cancellationToken) => Task.FromResult(_store.GetAll());
+
+    public Task<Leave?> GetAsync(int id, CancellationToken cancellationToken) => Task.FromResult(_store.GetAll().FirstOrDefault(a => a.Id == id));
+
+    /// <summary>
+    /// Adds a leave with Id 0; saves another only while its Timestamp is the stored one, else returns null.
+    /// The saved leave gets a new Timestamp.
+    /// </summary>
+    public Task<Leave?> SaveAsync(Leave leave, CancellationToken cancellationToken) =>
+        Task.FromResult(_store.Change(rows =>
+        {
+            var index = rows.FindIndex(a => a.Id == leave.Id);
+            if (leave.Id != 0 && (index < 0 || rows[index].Timestamp != leave.Timestamp))
+                return null;
+
+            var saved = leave with { Id = leave.Id == 0 ? JsonStore<Leave>.NextId(rows.Select(a => a.Id)) : leave.Id, Timestamp = RandomSequence.New().Value };
+            rows.RemoveAll(a => a.Id == saved.Id);
+            rows.Add(saved);
+            return saved;
+        }));
 
     /// <summary>
     /// Throws NotFoundException for an unknown id unless ignoreMissing.
