@@ -136,7 +136,9 @@ public partial class Program
 
         var user = await userService.CreateUserAsync(invitation, CancellationToken.None);
         await userService.UnlockUserAsync(
-            userService.CreateUserSource(email, email, password, tokenGenerator.Generate(), tokenGenerator.Generate(), lockSecret), CancellationToken.None);
+            userService.CreateUserSource(email, email, password, tokenGenerator.Generate(), tokenGenerator.Generate(), lockSecret),
+            CancellationToken.None
+        );
         await container.Resolve<ServerRoleDatabase>().AddMemberAsync(AdministratorsRoleId, new ServerRoleMember(user!.UserId), CancellationToken.None);
     }
 

@@ -12,7 +12,8 @@ public class PrimaryTeamUpdater(IUserDatabase userDatabase, TeamDatabase teamDat
     public async Task UpdateAsync(CancellationToken cancellationToken)
     {
         var teams = (await teamDatabase.GetAllAsync(cancellationToken)).OrderBy(a => a.Id).ToArray();
-        foreach (var user in await userDatabase.GetAllUsersAsync(cancellationToken))
+        var users = await userDatabase.GetAllUsersAsync(cancellationToken);
+        foreach (var user in users)
         {
             if (teams.Any(a => a.Id == user.PrimaryTeamId && a.CanBePrimaryTeamForUser(user.UserId)))
                 continue;

@@ -1,8 +1,15 @@
+using System.Runtime.Versioning;
+
 namespace Oblatix.ManicTime.Server.Users;
 
 public interface IWindowsUserFinder
 {
+    [SupportedOSPlatform("windows")]
     WindowsUser? Find(string username);
+
+    [SupportedOSPlatform("windows")]
     WindowsUser? FindBySecurityId(string securityIdentifier);
+
+    [SupportedOSPlatform("windows")]
     Task<string?> GetDisplayNameAsync(string securityIdentifier, CancellationToken cancellationToken);
 }

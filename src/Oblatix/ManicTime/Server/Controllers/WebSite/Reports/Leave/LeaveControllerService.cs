@@ -40,11 +40,19 @@ public class LeaveControllerService(
 
         if (id == null)
         {
-            await leaveService.SaveAsync(new LeaveOfAbsence.Leave(0, userId, from, to, typeId, approverId, null, ""), cancellationToken);
+            await leaveService.SaveAsync(
+                new LeaveOfAbsence.Leave(0, userId, from, to, typeId, approverId, null, ""),
+                cancellationToken
+            );
             return EditLeaveResult.Saved;
         }
 
-        return await UpdateAsync(id, timestamp, a => a with { UserId = userId, From = from, To = to, TypeId = typeId, ApproverId = approverId }, cancellationToken);
+        return await UpdateAsync(
+            id,
+            timestamp,
+            a => a with { UserId = userId, From = from, To = to, TypeId = typeId, ApproverId = approverId },
+            cancellationToken
+        );
     }
 
     public async Task<LeaveWithUserAndDateTimeModel[]> GetLeavesForYearForCurrentUserAsync(int year, int userId, CancellationToken cancellationToken)
@@ -106,7 +114,10 @@ public class LeaveControllerService(
 
     private async Task<LeaveWithUserAndDateTimeModel[]> ToModelsAsync(IEnumerable<LeaveOfAbsence.Leave> leaves, CancellationToken cancellationToken)
     {
-        var users = (await userDatabase.GetAsync(UserDatabaseQuery.All with { IncludeMarkedAsDeleted = true }, cancellationToken)).ToDictionary(a => a.UserId);
+        var users = (await userDatabase.GetAsync(
+            UserDatabaseQuery.All with { IncludeMarkedAsDeleted = true },
+            cancellationToken
+        )).ToDictionary(a => a.UserId);
         return leaves.Select(a => new LeaveWithUserAndDateTimeModel(a.Id, LeaveUserModel.Create(users[a.UserId]),
                 a.From.ToDateTime(TimeOnly.MinValue), a.To.ToDateTime(TimeOnly.MinValue), a.TypeId, a.ApproverId, a.DeleteRequestApproverId, a.Timestamp))
             .ToArray();
