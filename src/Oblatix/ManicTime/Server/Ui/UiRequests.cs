@@ -46,7 +46,7 @@ namespace Oblatix.ManicTime.Server.Ui
 				var task = (Task)handlerType.GetMethod("Handle")!.Invoke(handler, [request, context.RequestAborted])!;
 				await task;
 				var response = task.GetType().GetProperty("Result")!.GetValue(task);
-				return Results.Json(response, UiRequestJsonOptions.DefaultNotIndented, statusCode: 200);
+				return Results.Json(response, UiRequestJsonOptions.DefaultNotIndented);
 			});
 		}
 	}
