@@ -46,10 +46,7 @@ public class LeaveService(DataFolder dataFolder)
             if (leave.Id != 0 && (index < 0 || rows[index].Timestamp != leave.Timestamp))
                 return null;
 
-            var saved = leave with { Id = leave.Id == 0 ? JsonStore<Leave>.NextId(rows.Select(a => a.Id)) : leave.Id, Timestamp = RandomSequence.New().Value };
-            rows.RemoveAll(a => a.Id == saved.Id);
-            rows.Add(saved);
-            return saved;
+            return JsonStore<Leave>.Save(rows, leave with { Timestamp = RandomSequence.New().Value }, a => a.Id, (a, id) => a with { Id = id });
         }));
 
     /// <summary>

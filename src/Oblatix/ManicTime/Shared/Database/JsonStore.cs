@@ -39,6 +39,18 @@ public class JsonStore<T>
 
     public static int NextId(IEnumerable<int> ids) => ids.DefaultIfEmpty().Max() + 1;
 
+    /// <summary>
+    /// Adds a row whose id is 0 under the next free id; a row with any other id replaces the row with that id.
+    /// </summary>
+    public static T Save(List<T> rows, T row, Func<T, int> getId, Func<T, int, T> withId)
+    {
+        if (getId(row) == 0)
+            row = withId(row, NextId(rows.Select(getId)));
+        rows.RemoveAll(a => getId(a) == getId(row));
+        rows.Add(row);
+        return row;
+    }
+
     private List<T> Load()
     {
         return File.Exists(_path)

@@ -25,14 +25,7 @@ public class TeamDatabase(DataFolder dataFolder) : IObservable<TeamSaved>
 
     public Task<Team> SaveAsync(Team team, CancellationToken cancellationToken)
     {
-        var saved = _store.Change(rows =>
-        {
-            if (team.Id == 0)
-                team = team with { Id = JsonStore<Team>.NextId(rows.Select(a => a.Id)) };
-            rows.RemoveAll(a => a.Id == team.Id);
-            rows.Add(team);
-            return team;
-        });
+        var saved = _store.Change(rows => JsonStore<Team>.Save(rows, team, a => a.Id, (a, id) => a with { Id = id }));
         _teamSaved.OnNext(new TeamSaved(saved));
         return Task.FromResult(saved);
     }

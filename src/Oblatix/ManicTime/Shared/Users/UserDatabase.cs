@@ -28,14 +28,7 @@ public class UserDatabase(DataFolder dataFolder) : IUserDatabase
     /// A user with UserId 0 is added under the next free id; any other replaces the row with its id.
     /// </summary>
     public Task<ServerUser> SaveAsync(ServerUser user, CancellationToken cancellationToken) =>
-        Task.FromResult(_store.Change(rows =>
-        {
-            if (user.UserId == 0)
-                user = user with { UserId = JsonStore<ServerUser>.NextId(rows.Select(a => a.UserId)) };
-            rows.RemoveAll(a => a.UserId == user.UserId);
-            rows.Add(user);
-            return user;
-        }));
+        Task.FromResult(_store.Change(rows => JsonStore<ServerUser>.Save(rows, user, a => a.UserId, (a, id) => a with { UserId = id })));
 
     public Task DeleteAsync(int userId, CancellationToken cancellationToken)
     {
