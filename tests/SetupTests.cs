@@ -80,5 +80,6 @@ public class SetupTests : IDisposable
 
         Assert.Equal(HttpStatusCode.Forbidden, (await client.PostAsJsonAsync("/ui-api/setup", new { serverUrl = "http://server" })).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync("/ui-api/setup")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync("/ui-api/setup/checkUser?clientUsername=user@example.com")).StatusCode);
     }
 }

@@ -3,6 +3,7 @@ using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
 using Oblatix.ManicTime.Server.Notifications;
+using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
 using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Server.Users;
@@ -34,6 +35,7 @@ public class UserServiceTests : IDisposable
         var invited = await Users.CreateUserAsync(Users.CreateUserSource("new@example.com", lockSecret: "invite"), None);
 
         Assert.True(invited!.Archived); // no licence: no user fits the limit
+        Assert.True(new PasswordHasher().VerifyHashedPassword(invited.LockSecret, "invite"));
         Assert.Null(await Users.UnlockUserAsync(Users.CreateUserSource("new@example.com", null, "Pass-1", "t", "c", "wrong"), None));
         var activated = await Users.UnlockUserAsync(Users.CreateUserSource("new@example.com", null, "Pass-1", "t", "c", "invite"), None);
 
@@ -56,7 +58,7 @@ public class UserServiceTests : IDisposable
 
         var locked = await Users.LockUserAsync(Users.CreateUserSource("user@example.com", lockSecret: "lock"), None);
 
-        Assert.Equal("lock", TripleDesCipher.Decrypt(locked.LockSecret));
+        Assert.True(new PasswordHasher().VerifyHashedPassword(locked.LockSecret, "lock"));
         Assert.Equal(HttpStatusCode.BadRequest, await TokenStatusAsync("user@example.com", "Secret-1"));
     }
 
@@ -129,14 +131,16 @@ public class UserServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task PrimaryTeamAndDeactivationAreStored()
+    public async Task UpdatePrimaryTeamAndDeactivationAreStored()
     {
         var user = await _server.AddUserAsync("user@example.com");
 
+        await Users.UpdateUserAsync(user with { DisplayName = "Renamed" }, None);
         await Users.SetPrimaryTeamAsync(user.UserId, 7, None);
         await Users.DeactivateAsync(await StoredAsync(user.UserId), None);
 
         Assert.Equal(7, (await StoredAsync(user.UserId)).PrimaryTeamId);
+        Assert.Equal("Renamed", (await StoredAsync(user.UserId)).DisplayName);
         Assert.True((await StoredAsync(user.UserId)).Archived);
         Assert.Null(await Users.SetPrimaryTeamAsync(999, 7, None));
     }
@@ -238,6 +242,16 @@ public class UserServiceTests : IDisposable
         Assert.False(await Users.HasUserAllowedOperationTypesAsync(me, ServerUserOperation.Lock, me.UserId, None));
         Assert.False(await Users.IsUserCountBelowLicenseLimitAsync());
         Assert.True(await Users.IsAnyAdminMissingAsync(None));
+    }
+
+    [Fact]
+    public async Task AdminIsMissingUntilAnActiveUserIsAnAdministrator()
+    {
+        var user = await _server.Resolve<IUserDatabase>().SaveAsync(ServerUser.CreateNew("ManicTime", "user@example.com", "user@example.com", null), None);
+        Assert.True(await Users.IsAnyAdminMissingAsync(None));
+
+        await _server.Resolve<ServerRoleDatabase>().AddMemberAsync(Program.AdministratorsRoleId, new ServerRoleMember(user.UserId), None);
+        Assert.False(await Users.IsAnyAdminMissingAsync(None));
     }
 
     [Fact]

@@ -53,16 +53,13 @@ public partial class UserService : IUserService
         }
 
         var users = await _userDatabase
-            .GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey), CancellationToken.None)
+            .GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey), cancellationToken)
             .ConfigureAwait(false);
 
         var dbUser = users.SingleOrDefault();
         if (dbUser?.LockSecret is not null)
         {
-            var storedLockSecret = TripleDesCipher.Decrypt(dbUser.LockSecret) ?? string.Empty;
-            if (!CryptographicOperations.FixedTimeEquals(
-                    Encoding.UTF8.GetBytes(storedLockSecret),
-                    Encoding.UTF8.GetBytes(manicTimeUser.LockSecret)))
+            if (!_passwordHasher.VerifyHashedPassword(dbUser.LockSecret, manicTimeUser.LockSecret))
             {
                 return null;
             }

@@ -33,7 +33,7 @@ namespace Oblatix.ManicTime.Server.Users
 
         public async Task<ServerUser> DeactivateAsync(ServerUser serverUser, CancellationToken cancellationToken)
         {
-            return await UpdateUserAsync(serverUser, cancellationToken);
+            return await UpdateUserAsync(serverUser.Deactivate(), cancellationToken);
         }
 
         public async Task<bool> IsUserCountBelowLicenseLimitAsync(CancellationToken cancellationToken = default)

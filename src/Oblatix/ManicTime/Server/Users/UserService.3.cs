@@ -25,7 +25,7 @@ public partial class UserService : IUserService
             throw new ArgumentException("CreateUser arguments are invalid or missing.");
         }
 
-        var passwordHash = TripleDesCipher.Encrypt(user.LockSecret);
+        var passwordHash = _passwordHasher.HashPassword(user.LockSecret);
 
         var serverUser = Shared.Users.ServerUser.CreateNew(
             "ManicTime",
@@ -69,7 +69,7 @@ public partial class UserService : IUserService
             return null;
         }
 
-        var updatedUser = user.Deactivate();
+        var updatedUser = serverUser with { UserId = user.UserId };
         var savedUser = await _userDatabase.SaveAsync(updatedUser, cancellationToken)
             .ConfigureAwait(false);
 

@@ -11,9 +11,9 @@ public partial class UserService : IUserService
 
 	public async Task<bool> IsAnyAdminMissingAsync(CancellationToken cancellationToken)
 	{
-		var license = _licenseReader.ResolveLicense();
+		var administrators = _serverRoleDatabase.GetAll().Where(a => a.Id == Program.AdministratorsRoleId).SelectMany(a => a.Members);
 		var users = await _userDatabase.GetAsync(UserDatabaseQuery.All with { IncludeArchived = false }, cancellationToken).ConfigureAwait(false);
-		return users.Length < (license?.Status.MaxUsers).GetValueOrDefault(1);
+		return !users.Any(a => administrators.Any(m => m.UserId == a.UserId && m.TeamId == null));
 	}
 
 	#endregion
@@ -35,7 +35,7 @@ public partial class UserService : IUserService
 			return null;
 		else
 		{
-			var lockedUser = dbUser.Lock(TripleDesCipher.Encrypt(manicTimeUser.LockSecret));
+			var lockedUser = dbUser.Lock(_passwordHasher.HashPassword(manicTimeUser.LockSecret));
 			return await _userDatabase.SaveAsync(lockedUser, cancellationToken).ConfigureAwait(false);
 		}
 	}

@@ -78,7 +78,7 @@ namespace Oblatix.ManicTime.Server.Users
 			{
 				using (var principalContext = new PrincipalContext(contextType))
 				{
-					var user = UserPrincipal.FindByIdentity(principalContext, securityIdentifier);
+					using var user = UserPrincipal.FindByIdentity(principalContext, securityIdentifier);
 					if (user != null)
 					{
 						// DisplayName may itself be null, in which case the next context is tried.

@@ -30,7 +30,7 @@ namespace Oblatix.ManicTime.Server.Authentication.ManicTime.Ropcg {
                 var defaultMediaType = context.Request.Headers[HeaderNames.Accept].FirstOrDefault() ?? context.Request.Headers[HeaderNames.ContentType].FirstOrDefault() ?? "";
                 var mediaTypes = defaultMediaType.Split(',').Select(a => a.Trim());
 
-                var supportedMediaType = formatter.SupportedMediaTypes.SingleOrDefault(a => {
+                var supportedMediaType = formatter.SupportedMediaTypes.FirstOrDefault(a => {
                     var smt = a;
                     return mediaTypes.Any(c => c.Equals(smt, StringComparison.OrdinalIgnoreCase));
                 });

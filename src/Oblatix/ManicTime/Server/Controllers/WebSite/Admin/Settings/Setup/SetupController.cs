@@ -52,6 +52,8 @@ public class SetupController : Controller
     public async Task<object> CheckUser(string clientUsername, string clientPassword,
         bool updateClientPassword, CancellationToken cancellationToken)
     {
+        _authorizationTokenAccessor.Token.AssertAuthorized(Operation.CreateSetup);
+
         if (string.IsNullOrEmpty(clientUsername))
         {
             return ClientValidStatus.Invalid;
