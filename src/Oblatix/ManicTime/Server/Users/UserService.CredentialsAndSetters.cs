@@ -31,12 +31,12 @@ public partial class UserService : IUserService
 
         var hashedPassword = _passwordHasher.HashPassword(manicTimeUser.Password);
 
-        var tokenHash = TripleDesCipher.Encrypt(manicTimeUser.Token);
-        var cookieHash = TripleDesCipher.Encrypt(manicTimeUser.CookieSecret);
+        var encryptedToken = TripleDesCipher.Encrypt(manicTimeUser.Token);
+        var encryptedCookieSecret = TripleDesCipher.Encrypt(manicTimeUser.CookieSecret);
 
-        var hardBlockedUser = user.ResetPasswordHard(hashedPassword, tokenHash, cookieHash);
+        var updatedUser = user.ResetPasswordHard(hashedPassword, encryptedToken, encryptedCookieSecret);
 
-        return await _userDatabase.SaveAsync(hardBlockedUser, cancellationToken).ConfigureAwait(false);
+        return await _userDatabase.SaveAsync(updatedUser, cancellationToken).ConfigureAwait(false);
     }
 
     public async Task<ServerUser?> UnlockUserAsync(IUserSource user, CancellationToken cancellationToken)
@@ -65,10 +65,10 @@ public partial class UserService : IUserService
             }
 
             var hashedPassword = _passwordHasher.HashPassword(manicTimeUser.Password);
-            var tokenHash = TripleDesCipher.Encrypt(manicTimeUser.Token);
-            var cookieHash = TripleDesCipher.Encrypt(manicTimeUser.CookieSecret);
+            var encryptedToken = TripleDesCipher.Encrypt(manicTimeUser.Token);
+            var encryptedCookieSecret = TripleDesCipher.Encrypt(manicTimeUser.CookieSecret);
 
-            var unlocked = dbUser.Unlock(hashedPassword, tokenHash, cookieHash);
+            var unlocked = dbUser.Unlock(hashedPassword, encryptedToken, encryptedCookieSecret);
 
             return await _userDatabase.SaveAsync(unlocked, cancellationToken).ConfigureAwait(false);
         }

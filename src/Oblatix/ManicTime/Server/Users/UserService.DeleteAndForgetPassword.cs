@@ -71,10 +71,10 @@ namespace Oblatix.ManicTime.Server.Users
         public async Task DeleteUserTimelinesAsync(int userId, CancellationToken cancellationToken)
         {
             Timeline[] timelines = await _timelineService.GetTimelinesAsync(cancellationToken).ConfigureAwait(false);
-            IEnumerable<Timeline> workTimelineKeys = timelines.Where((item) => item.OwnerId == userId);
+            IEnumerable<Timeline> userTimelines = timelines.Where((item) => item.OwnerId == userId);
 
-            foreach (Timeline workTimelineKey in workTimelineKeys)
-                await _timelineService.DeleteTimelineAsync(workTimelineKey.TimelineKey, "DeleteUser", null, cancellationToken).ConfigureAwait(false);
+            foreach (Timeline timeline in userTimelines)
+                await _timelineService.DeleteTimelineAsync(timeline.TimelineKey, "DeleteUser", null, cancellationToken).ConfigureAwait(false);
         }
 
         /// <summary>

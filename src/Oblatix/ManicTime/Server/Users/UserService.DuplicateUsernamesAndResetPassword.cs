@@ -35,9 +35,9 @@ namespace Oblatix.ManicTime.Server.Users
                     var i = 0;
                     foreach (var duplicate in list.Where(item => !item.Equals(activeUser)))
                     {
-                        var username2 = duplicate.Username + "_old" + (i == 0 ? "" : i.ToString());
-                        await _userDatabase.SaveAsync(duplicate.Update(username2, duplicate.DisplayName, duplicate.UserKey), cancellationToken).ConfigureAwait(false);
-                        ApplicationLog.WriteInfo("User with id " + duplicate.UserId + " renamed from " + duplicate.Username + " to " + username2 + ".");
+                        var newUsername = duplicate.Username + "_old" + (i == 0 ? "" : i.ToString());
+                        await _userDatabase.SaveAsync(duplicate.Update(newUsername, duplicate.DisplayName, duplicate.UserKey), cancellationToken).ConfigureAwait(false);
+                        ApplicationLog.WriteInfo("User with id " + duplicate.UserId + " renamed from " + duplicate.Username + " to " + newUsername + ".");
                         i++;
                     }
                 }
@@ -58,8 +58,8 @@ namespace Oblatix.ManicTime.Server.Users
                 var hash = _passwordHasher.HashPassword(manicTimeUser.Password);
                 var token = TripleDesCipher.Encrypt(manicTimeUser.Token);
                 var cookieSecret = TripleDesCipher.Encrypt(manicTimeUser.CookieSecret);
-                var user2 = user.ResetPassword(hash, token, cookieSecret);
-                return await _userDatabase.SaveAsync(user2, cancellationToken).ConfigureAwait(false);
+                var updatedUser = user.ResetPassword(hash, token, cookieSecret);
+                return await _userDatabase.SaveAsync(updatedUser, cancellationToken).ConfigureAwait(false);
             }
         }
 

@@ -52,9 +52,9 @@ namespace Oblatix.ManicTime.Server.Users
 				var timeoutTask = Task.Delay(timeout, cts.Token);
 				// On timeout only the wait is abandoned. The lookup task is not cancelled and
 				// keeps running.
-				var completedTasks = await Task.WhenAny(getDisplayNameTask, timeoutTask);
+				var completedTask = await Task.WhenAny(getDisplayNameTask, timeoutTask);
 
-				if (completedTasks != getDisplayNameTask)
+				if (completedTask != getDisplayNameTask)
 				{
 					// If the caller cancelled meanwhile, this throws instead of logging a timeout.
 					cancellationToken.ThrowIfCancellationRequested();

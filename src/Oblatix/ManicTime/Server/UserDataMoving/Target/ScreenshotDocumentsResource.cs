@@ -14,13 +14,13 @@ namespace Oblatix.ManicTime.Server.UserDataMoving.Target
 		/// <summary>
 		/// All four members are required, so this factory fills them in one call.
 		/// </summary>
-		public static ScreenshotDocumentsResource Create(string OpenIdConnectUserId,
+		public static ScreenshotDocumentsResource Create(string openIdConnectUserId,
 			string environmentId,
 			DateTimeOffset screenshotTime,
 			long sequence) =>
 			new()
 			{
-				OpenIdConnectUserId = OpenIdConnectUserId,
+				OpenIdConnectUserId = openIdConnectUserId,
 				EnvironmentId = environmentId,
 				ScreenshotTime = screenshotTime,
 				Sequence = sequence

@@ -26,7 +26,7 @@ namespace Oblatix.ManicTime.Server.Authentication.ManicTime.Ropcg {
 
                 var formatter = options.Value.OutputFormatters.OfType<NewtonsoftJsonOutputFormatter>().First();
 
-                var formatterOptions = new OutputFormatterWriteContext(context.Response.HttpContext, writerFactory.CreateWriter, typeof(V3HomeResource), resource);
+                var writeContext = new OutputFormatterWriteContext(context.Response.HttpContext, writerFactory.CreateWriter, typeof(V3HomeResource), resource);
                 var defaultMediaType = context.Request.Headers[HeaderNames.Accept].FirstOrDefault() ?? context.Request.Headers[HeaderNames.ContentType].FirstOrDefault() ?? "";
                 var mediaTypes = defaultMediaType.Split(',').Select(a => a.Trim());
 
@@ -35,10 +35,10 @@ namespace Oblatix.ManicTime.Server.Authentication.ManicTime.Ropcg {
                     return mediaTypes.Any(c => c.Equals(smt, StringComparison.OrdinalIgnoreCase));
                 });
                 if (supportedMediaType != null) {
-                    formatterOptions.ContentType = supportedMediaType;
+                    writeContext.ContentType = supportedMediaType;
                 }
 
-                await formatter.WriteAsync(formatterOptions);
+                await formatter.WriteAsync(writeContext);
             }
         } //Invoke
     } //RopcgResponseMiddleware

@@ -195,9 +195,9 @@ public class SetupController : Controller
 
         try
         {
-            using (var dirEntry = new DirectoryServices.PrincipalContext(contextType, domain))
+            using (var principalContext = new DirectoryServices.PrincipalContext(contextType, domain))
             {
-                return dirEntry.ValidateCredentials(user, pass);
+                return principalContext.ValidateCredentials(user, pass);
             }
         }
         catch (Exception e)

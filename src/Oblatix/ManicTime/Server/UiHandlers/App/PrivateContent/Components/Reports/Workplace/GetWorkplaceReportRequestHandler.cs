@@ -128,31 +128,31 @@ public class GetWorkplaceReportRequestHandler : IRequestHandler<GetWorkplaceRepo
     }
 
     /// <summary>
-    /// Returns null only when both inputs are null, so a non-null value1 always yields a value.
+    /// Returns null only when both inputs are null, so a non-null productiveMinutes always yields a value.
     /// Example: 90 productive and 30 unproductive minutes give 90 / 120 * 100 = 75.
     /// </summary>
-    [return: NotNullIfNotNull(nameof(value1))]
-    internal static decimal? ComputeProductivityPercentage(double? value1, double? value2)
+    [return: NotNullIfNotNull(nameof(productiveMinutes))]
+    internal static decimal? ComputeProductivityPercentage(double? productiveMinutes, double? unproductiveMinutes)
     {
         // Both zero would divide zero by zero, so a day or range with no classified time reports
         // 0% instead. A missing second value counts as zero.
-        if (value1 == 0 && value2.GetValueOrDefault() == 0)
+        if (productiveMinutes == 0 && unproductiveMinutes.GetValueOrDefault() == 0)
         {
             return 0;
         }
 
-        if (value1 is null && value2 is null)
+        if (productiveMinutes is null && unproductiveMinutes is null)
         {
             return null;
         }
 
         // Unproductive time with no productive time counts as 0% productive.
-        if (value1 is null)
+        if (productiveMinutes is null)
         {
             return 0;
         }
 
         // Math.Round on decimal rounds midpoints to even, so 62.5 becomes 62.
-        return Math.Round((decimal)(value1.Value / (value1.Value + value2.GetValueOrDefault()) * 100));
+        return Math.Round((decimal)(productiveMinutes.Value / (productiveMinutes.Value + unproductiveMinutes.GetValueOrDefault()) * 100));
     }
 }
