@@ -10,7 +10,7 @@ namespace Oblatix.ManicTime.Server.Users;
 
 public partial class UserService : IUserService
 {
-    public async Task<Shared.Users.ServerUser?> CreateUserAsync(IUserSource manicTimeUser, CancellationToken cancellationToken)
+    public async Task<ServerUser?> CreateUserAsync(IUserSource manicTimeUser, CancellationToken cancellationToken)
     {
         const string TaskName = "UserService.CreateUserAsync";
         using var _ = Profiler.Task(TaskName);
@@ -27,7 +27,7 @@ public partial class UserService : IUserService
 
         var passwordHash = _passwordHasher.HashPassword(user.LockSecret);
 
-        var serverUser = Shared.Users.ServerUser.CreateNew(
+        var serverUser = ServerUser.CreateNew(
             "ManicTime",
             user.UserKey,
             user.Username,
@@ -52,8 +52,8 @@ public partial class UserService : IUserService
         return savedUser;
     }
 
-    public async Task<Shared.Users.ServerUser?> UpdateUserAsync(
-        Shared.Users.ServerUser serverUser,
+    public async Task<ServerUser?> UpdateUserAsync(
+        ServerUser serverUser,
         CancellationToken cancellationToken)
     {
         var existingUser = await _userDatabase.GetAsync(
@@ -115,7 +115,7 @@ public partial class UserService : IUserService
     }
 
     public async Task<bool> HasUserAllowedOperationTypesAsync(
-        Shared.Users.ServerUser user,
+        ServerUser user,
         ServerUserOperation serverUserOperation,
         int currentUserId,
         CancellationToken cancellationToken)

@@ -2,6 +2,7 @@ using Oblatix.ManicTime.Server.AppSettings;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Profiling;
+using Oblatix.ManicTime.Shared.Users;
 using JetBrains.Annotations;
 using System.Linq;
 using System.Threading;
@@ -16,7 +17,7 @@ public partial class UserService : IUserService
 	/// throws the account still exists and removal can be retried.
 	/// </summary>
 	public async Task RemoveAllUserReferencesAsync(
-		[NotNull] global::Oblatix.ManicTime.Shared.Users.ServerUser user,
+		[NotNull] ServerUser user,
 		CancellationToken cancellationToken)
 	{
 		using var disposableProfiler = Profiler.Task("UserService.RemoveAllUserReferences", null);

@@ -22,7 +22,7 @@ namespace Oblatix.ManicTime.Server.Authentication.ManicTime.Ropcg {
             await _next(context);
 
             if (context.Response.Headers[HeaderNames.WWWAuthenticate] == "Bearer" && context.Response?.StatusCode == 401 && context.Response.HasStarted == false) {
-                var resource = new V3HomeResource {Links = new[] {V3Link.Create("manictime/token", uris.Token())}.ToArray()};
+                var resource = new V3HomeResource {Links = new[] {V3Link.Create("manictime/token", uris.Token())}};
 
                 var formatter = options.Value.OutputFormatters.OfType<NewtonsoftJsonOutputFormatter>().First();
 
@@ -30,10 +30,7 @@ namespace Oblatix.ManicTime.Server.Authentication.ManicTime.Ropcg {
                 var defaultMediaType = context.Request.Headers[HeaderNames.Accept].FirstOrDefault() ?? context.Request.Headers[HeaderNames.ContentType].FirstOrDefault() ?? "";
                 var mediaTypes = defaultMediaType.Split(',').Select(a => a.Trim());
 
-                var supportedMediaType = formatter.SupportedMediaTypes.FirstOrDefault(a => {
-                    var smt = a;
-                    return mediaTypes.Any(c => c.Equals(smt, StringComparison.OrdinalIgnoreCase));
-                });
+                var supportedMediaType = formatter.SupportedMediaTypes.FirstOrDefault(a => mediaTypes.Any(c => c.Equals(a, StringComparison.OrdinalIgnoreCase)));
                 if (supportedMediaType != null) {
                     writeContext.ContentType = supportedMediaType;
                 }
